@@ -121,6 +121,10 @@ namespace TelleRen
 
         private void Conbtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
+            if (windowFrame.Content is Dashboard_Page)
+            {
+                (windowFrame.Content as Dashboard_Page).ToggleConnection();
+            }
         }
 
         private void MenuItem_PreviewMouseDown(object sender, MouseButtonEventArgs e)

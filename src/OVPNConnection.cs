@@ -204,7 +204,7 @@ namespace TelleRen
         {
             try
             {
-                var url = "https://geo.example/api/geoip/index.php" + (on ? "?ip=" + Program.selectedServer.IP : "");
+                var url = Settings.Default.geo_url + (on ? "?ip=" + Program.selectedServer.IP : "");
                 using (var httpClient = new HttpClient())
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(10); // Set timeout to 10 seconds
@@ -249,7 +249,7 @@ namespace TelleRen
         {
             using (var webClient = new WebClient())
             {
-                var url = "https://panel.example/api/AppController/login";
+                var url = Settings.Default.panel_url;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 var param = "email=" + WebUtility.UrlEncode(u) + "&user_pass=" + WebUtility.UrlEncode(p);
 

@@ -70,7 +70,8 @@ namespace TelleRen.Tests
         public void IpDetailsAreTheOwnOrTheSelectedServersAndNullWhenNothingAnswers()
         {
             Program.selectedServer = new Server { IP = "127.0.0.3" };
-            Assert.Equal(("127.0.0.1", "Localland"), (OVPNConnection.GetIPDetails(false)["ip"], OVPNConnection.GetIPDetails(false)["country"]));
+            Dictionary<string, string> own = OVPNConnection.GetIPDetails(false);
+            Assert.Equal(("127.0.0.1", "Localland"), (own["ip"], own["country"]));
             Assert.Equal("Amsterdam", OVPNConnection.GetIPDetails(true)["city"]);
 
             Settings.Default.geo_url = "http://127.0.0.1:" + FreePort() + "/api/geoip/index.php";

@@ -187,9 +187,8 @@ namespace TelleRen
 
         private void startKillSwitch()
         {
-            string rule = "advfirewall firewall add rule name=\"" + Program.APP_NAME;
-            Utils.Run("netsh", rule + " Server\" dir=out action=allow remoteip=" + Program.selectedServer.IP);
-            Utils.Run("netsh", rule + " Tunnel\" dir=out action=allow localip=10.8.0.0/24");
+            Utils.Run("netsh", "advfirewall firewall add rule name=\"" + FirewallRule("Server") + "\" dir=out action=allow remoteip=" + Program.selectedServer.IP);
+            Utils.Run("netsh", "advfirewall firewall add rule name=\"" + FirewallRule("Tunnel") + "\" dir=out action=allow localip=10.8.0.0/24");
             Utils.Run("netsh", "advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound");
             killSwitchEngaged = true;
         }
@@ -197,9 +196,15 @@ namespace TelleRen
         public void stopKillSwitch()
         {
             Utils.Run("netsh", "advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound");
-            Utils.Run("netsh", "advfirewall firewall delete rule name=\"" + Program.APP_NAME + " Server\"");
-            Utils.Run("netsh", "advfirewall firewall delete rule name=\"" + Program.APP_NAME + " Tunnel\"");
+            Utils.Run("netsh", "advfirewall firewall delete rule name=\"" + FirewallRule("Server") + "\"");
+            Utils.Run("netsh", "advfirewall firewall delete rule name=\"" + FirewallRule("Tunnel") + "\"");
             killSwitchEngaged = false;
+        }
+
+        /// <summary>The kill switch's rules are named once, so that the ones added are the ones deleted.</summary>
+        private static string FirewallRule(string part)
+        {
+            return Program.APP_NAME + " " + part;
         }
     }
 }

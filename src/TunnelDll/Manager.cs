@@ -13,7 +13,6 @@ namespace TelleRen.TunnelDll
     {
         private readonly TcpClient client;
         private readonly StreamWriter writer;
-        private readonly Thread reader;
         private readonly OVPNConnection ovpn;
         private bool disposed;
 
@@ -24,8 +23,7 @@ namespace TelleRen.TunnelDll
             var stream = client.GetStream();
             writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
             var lines = new StreamReader(stream);
-            reader = new Thread(() => Read(lines)) { IsBackground = true };
-            reader.Start();
+            new Thread(() => Read(lines)) { IsBackground = true }.Start();
         }
 
         public void GetState()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -77,14 +78,31 @@ public static class Configs
         // output unchanged.
         foreach (string line in config.Split('\n'))
         {
-            // Only the first word decides; blank lines give an empty directive and are kept.
-            string[] tokens = line.Trim().Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            string directive = tokens.Length > 0 ? tokens[0] : "";
-            if (directive.StartsWith("--"))
+            // Only the first word decides; blank lines give an empty directive and are kept. It is
+            // read as the tunnel tool reads it: a leading quote groups up to its match, and a
+            // backslash (outside single quotes) takes the next character as it is.
+            var directive = new StringBuilder();
+            string rest = line.Trim();
+            char quote = rest.Length > 0 && (rest[0] == '"' || rest[0] == '\'') ? rest[0] : '\0';
+            for (int i = quote == '\0' ? 0 : 1; i < rest.Length; i++)
             {
-                directive = directive.Substring(2);
+                char c = rest[i];
+                if (quote == '\0' ? char.IsWhiteSpace(c) : c == quote)
+                {
+                    break;
+                }
+                if (c == '\\' && quote != '\'' && i + 1 < rest.Length)
+                {
+                    c = rest[++i];
+                }
+                directive.Append(c);
             }
-            if (Array.IndexOf(hooks, directive) >= 0)
+            string name = directive.ToString();
+            if (name.StartsWith("--"))
+            {
+                name = name.Substring(2);
+            }
+            if (Array.IndexOf(hooks, name) >= 0)
             {
                 continue;
             }
@@ -131,5 +149,33 @@ public static class Configs
         string[] arr = new string[] { u, p };
         System.IO.File.WriteAllLines(authFile, arr);
         Properties.Settings.Default.Save();
+    }
+
+    /// <summary>
+    /// Encrypts a password for the current Windows user (DPAPI), so that the settings file never
+    /// holds it as plain text. Where DPAPI is missing nothing is kept.
+    /// </summary>
+    public static string Protect(string p)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return "";
+        }
+        return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(p), null, DataProtectionScope.CurrentUser));
+    }
+
+    /// <summary>
+    /// Gives back a password that Protect encrypted; a value it cannot decrypt gives "".
+    /// </summary>
+    public static string Unprotect(string s)
+    {
+        try
+        {
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(s), null, DataProtectionScope.CurrentUser));
+        }
+        catch (Exception)
+        {
+            return "";
+        }
     }
 }

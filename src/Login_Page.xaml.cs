@@ -12,7 +12,7 @@ namespace TelleRen
         {
             InitializeComponent();
             emailBox.Text = Settings.Default.panel_user;
-            passBox.Password = Settings.Default.panel_pass;
+            passBox.Password = Configs.Unprotect(Settings.Default.panel_pass);
         }
 
         private async void LoginBtn_Click(object sender, RoutedEventArgs e)

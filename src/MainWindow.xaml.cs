@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Navigation;
 using System.Threading;
+using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Windows.Media.Animation;
 using MaterialDesignThemes.Wpf;
@@ -156,9 +157,9 @@ namespace TelleRen
         {
             // The pause runs before the check, so a pointer that comes back within it keeps the
             // toolbar open. Height 30 means fully open, so a hide never starts mid-animation.
-            var task = new Action(() =>
+            var task = new Action(async () =>
             {
-                Thread.Sleep(300);
+                await Task.Delay(300);
                 if (!this.ToolbarGrid.IsMouseOver && this.ToolbarGrid.Height == 30)
                 {
                     tbgridhide.Begin();
@@ -169,9 +170,9 @@ namespace TelleRen
         }
         private void ToolbarGrid_MouseEnter(object sender, MouseEventArgs e)
         {
-            var task = new Action(() =>
+            var task = new Action(async () =>
             {
-                Thread.Sleep(100);
+                await Task.Delay(100);
                 // Height 6 means fully collapsed, so the show starts only from the hidden state.
                 if (this.ToolbarGrid.IsMouseOver && this.ToolbarGrid.Height == 6)
                 {

@@ -62,7 +62,8 @@ namespace TelleRen
                     return true;
                 }
 
-                if (GetIpFromUnicastAddresses(nic).Contains(_unicastIpAddress))
+                // The tunnel's own address lies in 10.8.0.0/24; the network address is never a host's.
+                if (GetIpFromUnicastAddresses(nic).Any(ip => ip.GetAddressBytes().Take(3).SequenceEqual(_unicastIpAddress.GetAddressBytes().Take(3))))
                 {
                     return true;
                 }
@@ -149,9 +150,10 @@ namespace TelleRen
 
         public void Status()
         {
-            Thread.Sleep(2000);
             try
             {
+                // Close interrupts this wait when the user disconnects within it.
+                Thread.Sleep(2000);
                 if (Process.GetProcessesByName("openvpn").Length == 0)
                 {
                     return;
@@ -260,9 +262,9 @@ namespace TelleRen
                 if (((string)respModel["success"]).ToLower() == "true")
                 {
                     Settings.Default.panel_user = u;
-                    Settings.Default.panel_pass = p;
+                    Settings.Default.panel_pass = Configs.Protect(p);
                     Settings.Default.serv_user = u;
-                    Settings.Default.serv_pass = p;
+                    Settings.Default.serv_pass = Configs.Protect(p);
                     Settings.Default.wgconf = (string)respModel["wireguard"];
                     Program.userinfo = respModel["users_expiry_date"].ToObject<Dictionary<string, string>>();
 
@@ -448,7 +450,7 @@ namespace TelleRen
         {
             try
             {
-                Ping ping = new Ping();
+                using Ping ping = new Ping();
                 var reply = await ping.SendPingAsync(ip);
                 Console.WriteLine(ping);
                 server.Ping = reply.Status == IPStatus.Success ? (int)reply.RoundtripTime : 6969;

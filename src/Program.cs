@@ -70,6 +70,10 @@ namespace TelleRen
                         parentProcess.WaitForExit();
                         Tunnel.Service.Remove(args[1], false);
                     }
+                    catch (ThreadInterruptedException)
+                    {
+                        // The tunnel service has returned and ended the wait: nothing is wrong.
+                    }
                     catch (Exception ex)
                     {
                         new MsgBox("Error!", ex.Message + " \n" + ex.StackTrace)
@@ -184,7 +188,7 @@ namespace TelleRen
                 if (!string.IsNullOrEmpty(filename) && File.Exists(filename))
                 {
                     var fi = new FileInfo(filename);
-                    FileSystemWatcher fsw = new FileSystemWatcher(fi.Directory.FullName, fi.Name);
+                    using FileSystemWatcher fsw = new FileSystemWatcher(fi.Directory.FullName, fi.Name);
                     File.Delete(filename); // Settings will now auto fix themselves
                     haschanged = true;
                     if (File.Exists(filename))

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using TelleRen.Properties;
 using Xunit;
 
@@ -33,7 +34,7 @@ namespace TelleRen.Tests
             Configs.upFile = @"C:\Temp\up.bat";
             Program.selectedServer = new Server
             {
-                TCP = "client\r\ndevtun\r\nproto tcp-client\r\nup evil.bat\r\n--plugin hook.dll\r\n  down  x.bat\r\nscript-security 2\r\nverb 3",
+                TCP = "client\r\ndevtun\r\nproto tcp-client\r\nup evil.bat\r\n--plugin hook.dll\r\n  down  x.bat\r\n\"up\" \"evil.bat\"\r\nscript-security 2\r\nverb 3",
                 UDP = "client\r\nproto udp"
             };
 
@@ -111,6 +112,14 @@ namespace TelleRen.Tests
             Assert.False(File.Exists(Configs.tempPath) || File.Exists(Configs.authFile));
             Assert.True(File.Exists(Configs.upFile));
             File.Delete(Configs.upFile);
+        }
+
+        [Fact]
+        public void StatusEndsQuietlyWhenADisconnectInterruptsItsWait()
+        {
+            var conn = (OVPNConnection)RuntimeHelpers.GetUninitializedObject(typeof(OVPNConnection));
+            Thread.CurrentThread.Interrupt();
+            conn.Status();
         }
     }
 }

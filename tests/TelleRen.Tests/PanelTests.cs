@@ -50,6 +50,7 @@ namespace TelleRen.Tests
             Assert.Equal("success", OVPNConnection.ValidateLogin("demo@example.com", "demo-pass"));
             Assert.Equal("127.0.0.3", Program.selectedServer.IP);
             Assert.Equal(new[] { "demo@example.com", "demo-pass" }, File.ReadAllLines(Configs.authFile));
+            Assert.NotEqual("demo-pass", Settings.Default.panel_pass);
             Assert.Equal("2027-12-31", Program.userinfo["expiry_date"]);
             Assert.Equal(3, OVPNConnection.GetServerList().Count);
 

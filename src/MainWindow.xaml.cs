@@ -57,7 +57,7 @@ namespace TelleRen
             }
         }
 
-        private void _laframe_Navigating(object sender, NavigatingCancelEventArgs e)
+        private void MainWindowFrame_Navigating(object sender, NavigatingCancelEventArgs e)
         {
         }
 
@@ -75,7 +75,7 @@ namespace TelleRen
 
         }
 
-        private void Sample1_DialogHost_OnDialogClosing(object sender, DialogClosingEventArgs eventArgs)
+        private void CloseDialog_OnDialogClosing(object sender, DialogClosingEventArgs eventArgs)
         {
             // Only the YES button passes true. NO, or any other way of closing the dialog, keeps
             // the app running.
@@ -122,9 +122,9 @@ namespace TelleRen
 
         private void Conbtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (windowFrame.Content is Dashboard_Page)
+            if (windowFrame.Content is Dashboard_Page dashboard)
             {
-                (windowFrame.Content as Dashboard_Page).ToggleConnection();
+                dashboard.ToggleConnection();
             }
         }
 
@@ -139,9 +139,9 @@ namespace TelleRen
             // Removes the tray icon so it does not linger after exit.
             nicon.Dispose();
 
-            if (windowFrame.Content is Dashboard_Page)
+            if (windowFrame.Content is Dashboard_Page dashboard)
             {
-                (windowFrame.Content as Dashboard_Page).stopConnect();
+                dashboard.stopConnect();
             }
         }
 

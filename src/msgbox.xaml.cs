@@ -21,7 +21,7 @@ public partial class MsgBox : Window {
     /// <summary>
     /// Any mouse button press on OK closes the dialog.
     /// </summary>
-    private void LoginBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e) {
+    private void OkBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e) {
         Close();
     }
 }

@@ -42,7 +42,7 @@ namespace TelleRen
                 if (server.Ping < ping) ping = server.Ping;
                 ServerItems_UserControl serverControl = new ServerItems_UserControl(server.City, $"/Images/flag/{server.Flag }.png", server);
                 serverControl.MouseDown += (s, e) => OnServerClicked(server, serverControl);
-                serverControl.premium.PreviewMouseDown += (s, e) =>
+                serverControl.favoriteIcon.PreviewMouseDown += (s, e) =>
                 {
                     e.Handled = true; // prevent triggering server selection
                     OnFavoriteClicked(server, serverControl);
@@ -83,11 +83,11 @@ namespace TelleRen
         /// Both the row overlay and the chevron call this, so each press flips the list between
         /// shown and collapsed.
         /// </summary>
-        private void Premium_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void Expand_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             isExpanded = !isExpanded;
             countryServerList.Visibility = isExpanded ? Visibility.Visible : Visibility.Collapsed;
-            premium.Kind = isExpanded ? MaterialDesignThemes.Wpf.PackIconKind.ChevronUp : MaterialDesignThemes.Wpf.PackIconKind.ChevronDown;
+            chevron.Kind = isExpanded ? MaterialDesignThemes.Wpf.PackIconKind.ChevronUp : MaterialDesignThemes.Wpf.PackIconKind.ChevronDown;
         }
         public void DeselectAllServers()
         {

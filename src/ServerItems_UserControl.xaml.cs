@@ -31,7 +31,7 @@ namespace TelleRen
 
         public void AddToFavorite()
         {
-            premium.Kind = PackIconKind.Star;
+            favoriteIcon.Kind = PackIconKind.Star;
         }
     }
 }

@@ -182,7 +182,7 @@ namespace TelleRen
 
         private void LogBtn_Click(object sender, RoutedEventArgs e)
         {
-            MainWindow.GetInstance().showmsg("Log", conn.ViewLogAsync());
+            MainWindow.GetInstance().showmsg("Log", conn.ViewLog());
         }
 
         private void startKillSwitch()

@@ -231,7 +231,7 @@ namespace TelleRen
         }
 
         // View OpenVPN log
-        public string ViewLogAsync()
+        public string ViewLog()
         {
             if (File.Exists(Configs.logFile))
             {

@@ -106,9 +106,9 @@ namespace TelleRen.Tests
             Configs.upFile = Path.GetTempFileName();
             File.WriteAllText(Configs.logFile, "Initialization Sequence Completed\n");
 
-            Assert.Equal("Initialization Sequence Completed\n", conn.ViewLogAsync());
+            Assert.Equal("Initialization Sequence Completed\n", conn.ViewLog());
             Configs.ClearAll();
-            Assert.Equal("", conn.ViewLogAsync());
+            Assert.Equal("", conn.ViewLog());
             Assert.False(File.Exists(Configs.tempPath) || File.Exists(Configs.authFile));
             Assert.True(File.Exists(Configs.upFile));
             File.Delete(Configs.upFile);

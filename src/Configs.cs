@@ -12,59 +12,57 @@ public static class Configs
     /// Each path field is created once per process and reused by later calls; only tempPath is
     /// rewritten each time.
     /// </summary>
-    public static void setFile(string x)
+    public static void setFile(string config)
     {
 
         if (tempPath == null || tempPath == "")
         {
-            tempPath = System.IO.Path.GetTempFileName();
+            tempPath = Path.GetTempFileName();
         }
         Console.WriteLine(tempPath);
         if (logFile == null || logFile == "")
         {
-            var _logFile = System.IO.Path.GetTempFileName();
-            logFile = _logFile;
-            System.Console.WriteLine(" Logfile: " + _logFile);
+            logFile = Path.GetTempFileName();
+            Console.WriteLine(" Logfile: " + logFile);
         }
         if (upFile==null ||upFile =="")
         {
-            var tmpFile = System.IO.Path.GetTempFileName();
+            var tmpFile = Path.GetTempFileName();
             // GetTempFileName creates the file, so it is moved to the .bat name that cmd needs to
             // run it.
-            var _upFile = Path.ChangeExtension(tmpFile, ".bat");
-            upFile = _upFile;
-            System.IO.File.Move(tmpFile, _upFile);
+            upFile = Path.ChangeExtension(tmpFile, ".bat");
+            File.Move(tmpFile, upFile);
             string base64Content = "QGVjaG8gb2ZmCgo6OiBJbml0aWFsaXplIHRoZSB2YXJpYWJsZQpzZXQgVlBOX0lQPQoKc2V0bG9jYWwgZW5hYmxlZGVsYXllZGV4cGFuc2lvbgoKcmVtIEV4ZWN1dGUgcm91dGUgcHJpbnQgYW5kIGZpbHRlciBsaW5lcyBjb250YWluaW5nIDEwLjguCmZvciAvZiAidG9rZW5zPSoiICUlaSBpbiAoJ3JvdXRlIHByaW50IF58IGZpbmRzdHIgIjEwLjguIicpIGRvICgKICAgIHJlbSBFeHRyYWN0IHRoZSBJUCBhZGRyZXNzIHVzaW5nIGEgZm9yIGxvb3AKICAgIGZvciAvZiAidG9rZW5zPTEsMiwzLDQgZGVsaW1zPS4gIiAlJWEgaW4gKCIlJWkiKSBkbyAoCiAgICAgICAgcmVtIENoZWNrIGlmIHRoZSBmaXJzdCB0d28gb2N0ZXRzIG1hdGNoIDEwLjggYW5kIGV4Y2x1ZGUgMTAuOC4wLjEKICAgICAgICBpZiAiJSVhLiUlYiI9PSIxMC44IiAoCiAgICAgICAgICAgIHNldCBpcD0lJWEuJSViLiUlYy4lJWQKICAgICAgICAgICAgaWYgbm90ICIhaXAhIj09IjEwLjguMC4xIiAoCiAgICAgICAgICAgICAgICBzZXQgVlBOX0lQPSFpcCEKICAgICAgICAgICAgICAgIGVjaG8gRmlyc3QgbWF0Y2hpbmcgSVA6ICFWUE5fSVAhCiAgICAgICAgICAgICAgICBnb3RvIDplbmQKICAgICAgICAgICAgKQogICAgICAgICkKICAgICkKKQoKOmVuZAoKCjo6IENoZWNrIGlmIHdlIGZvdW5kIHRoZSBWUE4gSVAgYWRkcmVzcwppZiBkZWZpbmVkIFZQTl9JUCAoCiAgICBlY2hvIFZQTiBJUCBBZGRyZXNzIGV4dHJhY3RlZDogJVZQTl9JUCUKCiAgICA6OiBBZGQgdGhlIHJvdXRlIHVzaW5nIHRoZSBWUE4gSVAgYWRkcmVzcwogICAgcm91dGUgYWRkIDAuMC4wLjAgbWFzayAwLjAuMC4wICVWUE5fSVAlCgogICAgZWNobyBSb3V0ZSBhZGRlZCB1c2luZyBWUE4gSVA6ICVWUE5fSVAlCikgZWxzZSAoCiAgICBlY2hvIEVycm9yOiBWUE4gSVAgQWRkcmVzcyBub3QgZm91bmQgaW4gcm91dGUgcHJpbnQgb3V0cHV0IQopCgoKZW5kbG9jYWwK";
-            string scriptContent = Encoding.UTF8.GetString(System.Convert.FromBase64String(base64Content));
-            System.IO.File.WriteAllText(upFile, scriptContent);
-            System.Console.WriteLine(" Upfile: "+upFile);
+            string scriptContent = Encoding.UTF8.GetString(Convert.FromBase64String(base64Content));
+            File.WriteAllText(upFile, scriptContent);
+            Console.WriteLine(" Upfile: "+upFile);
         }
         // Hook directives are stripped before our own "up" line is appended, so the supplied
         // config cannot name another script.
-        x = RemoveScriptDirectives(x);
-        x = x.Replace("devtun", "dev tun");
-        x = "management 127.0.0.1 8888\r\nwindows-driver ovpn-dco\r\n" + x;        
+        config = RemoveScriptDirectives(config);
+        config = config.Replace("devtun", "dev tun");
+        config = "management 127.0.0.1 8888\r\nwindows-driver ovpn-dco\r\n" + config;        
         // Level 2 lets the tunnel tool run the external "up" script.
-        if (!x.Contains("script-security 2"))
+        if (!config.Contains("script-security 2"))
         {
-            x = x + "\r\nscript-security 2";
+            config = config + "\r\nscript-security 2";
         }
         // Ad-blocking DNS takes priority; custom servers are used only when both are non-empty.
         if (Properties.Settings.Default.blockAds)
         {
-            x = x + "\r\ndhcp-option DNS 94.140.14.14";
-            x = x + "\r\ndhcp-option DNS 94.140.15.15";
+            config = config + "\r\ndhcp-option DNS 94.140.14.14";
+            config = config + "\r\ndhcp-option DNS 94.140.15.15";
         }
         else if (Properties.Settings.Default.dns1 != "" && Properties.Settings.Default.dns2 != "")
         {
-            x = x + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns1;
-            x = x + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns2;
+            config = config + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns1;
+            config = config + "\r\ndhcp-option DNS " + Properties.Settings.Default.dns2;
 
         }
         // Backslashes are doubled because the config parser treats them as escapes inside quotes.
-        x = x + "\r\nroute-delay 5\r\nup \"" + upFile.Replace("\\", "\\\\") + "\"";
+        config = config + "\r\nroute-delay 5\r\nup \"" + upFile.Replace("\\", "\\\\") + "\"";
         Thread.Sleep(1000);
-        System.IO.File.WriteAllText(tempPath, x);
+        File.WriteAllText(tempPath, config);
     }
 
     private static string RemoveScriptDirectives(string config)
@@ -123,15 +121,15 @@ public static class Configs
     {
         if (tempPath != null && tempPath != "")
         {
-            System.IO.File.Delete(tempPath);
+            File.Delete(tempPath);
         }
         if (authFile != null && authFile != "")
         {
-            System.IO.File.Delete(authFile);
+            File.Delete(authFile);
         }
         if (logFile != null && logFile != "")
         {
-            System.IO.File.Delete(logFile);
+            File.Delete(logFile);
         }
     }
     public static string tempPath;
@@ -143,11 +141,11 @@ public static class Configs
     {
         if (authFile == null)
         {
-            authFile = System.IO.Path.GetTempFileName();
+            authFile = Path.GetTempFileName();
         }
         // Username on the first line, password on the second.
         string[] arr = new string[] { u, p };
-        System.IO.File.WriteAllLines(authFile, arr);
+        File.WriteAllLines(authFile, arr);
         Properties.Settings.Default.Save();
     }
 

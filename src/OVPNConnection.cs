@@ -39,9 +39,9 @@ namespace TelleRen
             _unicastIpAddress = IPAddress.Parse("10.8.0.0");
         }
 
-        public static void SetFile(string x)
+        public static void SetFile(string config)
         {
-            Configs.setFile(x);
+            Configs.setFile(config);
         }
 
         public bool IsNetworkAvailable()

@@ -27,7 +27,6 @@ namespace TelleRen
         public static String CurIp = "";
         public static Server selectedServer;
 
-        #region
         [STAThread]
         public static void Main(string[] args)
         {
@@ -138,7 +137,6 @@ namespace TelleRen
                 }
             }
         }
-        #endregion
 
         private static Assembly OnResolveAssembly(object sender, ResolveEventArgs args)
         {

@@ -13,10 +13,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TelleRen;
 using TelleRen.Properties;
 using TelleRen.TunnelDll;
-using IPAddress = System.Net.IPAddress;
 
 namespace TelleRen
 {
@@ -120,7 +118,7 @@ namespace TelleRen
             op.StartInfo.Arguments = "/accepteula -d -s \"" + Directory.GetCurrentDirectory() +
                                      "\\Resources\\openvpn.exe\" --config \"" + Configs.tempPath +
                                      "\" --auth-user-pass \"" + Configs.authFile + "\"  --log \"" + Configs.logFile +
-                                     "\" --service TelleRenEvent 0 ";
+                                     "\" --service " + Program.EVENT_NM + " 0 ";
             Console.WriteLine("Arg: " + op.StartInfo.Arguments);
             op.StartInfo.FileName = Directory.GetCurrentDirectory() + "\\Resources\\PsExec.exe";
             op.StartInfo.Verb = "runas";
@@ -132,8 +130,7 @@ namespace TelleRen
             op.BeginOutputReadLine();
 
             // Thread setup
-            var s = new ThreadStart(Status);
-            statThread = new Thread(s);
+            statThread = new Thread(Status);
             statThread.Start();
         }
 
@@ -218,8 +215,7 @@ namespace TelleRen
                     };
 
                     var resp = httpClient.GetStringAsync(url).GetAwaiter().GetResult();
-                    var details = JsonConvert.DeserializeObject<Dictionary<string, string>>(resp);
-                    return details;
+                    return JsonConvert.DeserializeObject<Dictionary<string, string>>(resp);
                 }
             }
             catch (Exception ex)

@@ -115,7 +115,7 @@ namespace TelleRen
         }
 
 
-        private void Nicon_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void OpenMenu_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             Show();
         }
@@ -128,7 +128,7 @@ namespace TelleRen
             }
         }
 
-        private void MenuItem_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void ExitMenu_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
 
             Application.Current.Shutdown();

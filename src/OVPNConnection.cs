@@ -260,7 +260,7 @@ namespace TelleRen
                     Settings.Default.panel_user = u;
                     Settings.Default.panel_pass = Configs.Protect(p);
                     Settings.Default.serv_user = u;
-                    Settings.Default.serv_pass = Configs.Protect(p);
+                    Settings.Default.serv_pass = Settings.Default.panel_pass;
                     Settings.Default.wgconf = (string)respModel["wireguard"];
                     Program.userinfo = respModel["users_expiry_date"].ToObject<Dictionary<string, string>>();
 

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Navigation;
-using System.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Windows.Media.Animation;
